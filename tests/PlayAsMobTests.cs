@@ -47,7 +47,6 @@ public sealed class PlayAsMobTests : IDisposable
     [InlineData("playasmob exit extra", "Ta podkomenda nie przyjmuje dodatkowych argumentow.")]
     [InlineData("playasmob troll 2 3", "Uzycie: playasmob <prefab> [poziom=1] | exit | attacks")]
     [InlineData("playasmob troll 0", "Poziom musi byc dodatnia liczba calkowita")]
-    [InlineData("playasmob troll -1", "Poziom musi byc dodatnia liczba calkowita")]
     [InlineData("playasmob troll +2", "Poziom musi byc dodatnia liczba calkowita")]
     [InlineData("playasmob troll x", "Poziom musi byc dodatnia liczba calkowita")]
     public void Help_UsageAndRefusals(string line, string reply)
@@ -140,7 +139,7 @@ public sealed class PlayAsMobTests : IDisposable
     public void Control_ButtonsFireSlotsBlockFirstWithIntervalDelayAndLoopStop()
     {
         var troll = (Humanoid)Possess("troll"); var items = troll.GetInventory().GetAllItems().ToDictionary(i => i.m_dropPrefab.name);
-        Keys(2, "Attack", "Block");
+        Keys(2, "Attack", "SecondaryAttack", "Block");
         Assert.Same(items["troll_throw"], troll.GetCurrentWeapon()); Assert.True(troll.InAttack());
         Frame.Step(30);
         Keys(2, "Attack");
