@@ -337,9 +337,9 @@ public static class World
         var troll = Creature<Humanoid, MonsterAI>("Troll", 600f, 1f, 4f);
         troll.GetComponent<Humanoid>().m_defaultItems = new[] { Item("troll_throw", Attack.AttackType.Projectile, 4f), Item("troll_punch", Attack.AttackType.Horizontal, 1f), Item("troll_groundslam", Attack.AttackType.Vertical, 2f) };
         var bat = Creature<Character, MonsterAI>("Bat", 20f, 0.3f, 0.6f); bat.GetComponent<Character>().m_flying = true; bat.GetComponent<BaseAI>().m_randomFly = true;
-        var body = new GameObject("Player", true); body.AddComponent<Player>(); body.AddComponent<ZNetView>();
+        var playerPrefab = new GameObject("Player", true); playerPrefab.AddComponent<Player>(); playerPrefab.AddComponent<ZNetView>();
         var tree = new GameObject("Beech", true); tree.AddComponent<ZNetView>();
-        scene.m_prefabs.AddRange(new[] { troll, body, Creature<Character, BaseAI>("Deer", 50f, 0.5f, 1.5f), tree, bat });
+        scene.m_prefabs.AddRange(new[] { troll, playerPrefab, Creature<Character, BaseAI>("Deer", 50f, 0.5f, 1.5f), tree, bat });
         Frame.Step();
     }
     private static GameObject Item(string name, Attack.AttackType type, float interval)
