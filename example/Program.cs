@@ -35,7 +35,7 @@ for (string line; (line = System.Console.ReadLine()) != null;)
     foreach (var text in Console.instance.m_lines.Skip(printed)) System.Console.WriteLine("> " + text.Replace("\n", "\n> "));
     printed = Console.instance.m_lines.Count;
     var state = new Dictionary<string, string> { ["message"] = Player.m_localPlayer ? Player.m_localPlayer.m_lastMessage : null, ["HUD"] = GUI.boxText?.Replace("\n", " | "), ["camera"] = GameCamera.instance.transform.position.ToString() };
-    foreach (var c in Character.s_characters) state[c.name] = $"at {c.transform.position}, HP {c.GetHealth():0.#}/{c.GetMaxHealth():0}";
+    foreach (var c in Character.s_characters) state[c.name + " #" + c.GetComponent<ZNetView>().GetZDO().m_uid.ID] = $"at {c.transform.position}, HP {c.GetHealth():0.#}/{c.GetMaxHealth():0}";
     foreach (var key in state.Keys.Union(shown.Keys)) if (state.GetValueOrDefault(key) != shown.GetValueOrDefault(key)) System.Console.WriteLine($"  {key}: {state.GetValueOrDefault(key) ?? "-"}");
     shown = state;
 }

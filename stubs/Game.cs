@@ -297,7 +297,7 @@ public class ZNetScene : MonoBehaviour
         var near = new List<ZDO>(); var far = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), ZNet.instance.GetSyncedSimulationDistance(), near, far);
         CreateObjects(near, far);
-        foreach (var (zdo, view) in m_instances.ToList()) if (!m_nearObjects.Contains(zdo) && !m_farObjects.Contains(zdo)) { m_instances.Remove(zdo); Object.Destroy(view.gameObject); }
+        foreach (var (zdo, view) in m_instances.ToList()) if (!near.Contains(zdo) && !far.Contains(zdo)) { m_instances.Remove(zdo); Object.Destroy(view.gameObject); }
     }
     // Every object here keeps its instance until it is unloaded, so there is nothing to create; the lists are kept.
     private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentFarObjects) { m_nearObjects = currentNearObjects; m_farObjects = currentFarObjects; }
