@@ -248,9 +248,9 @@ internal sealed class Possession
         Transform head = GameCamera.instance.transform;
         Vector3 point = head.position + (ViewRotation * Vector3.forward * 200f);
         Vector3 direction = ViewRotation * Vector3.forward;
-        // Ray from the camera, not the mob, so shots land where the crosshair points; layer 2 is
-        // excluded by ~4.
-        int count = Physics.RaycastNonAlloc(head.position, direction, _aimHits, 200f, ~4, QueryTriggerInteraction.Ignore);
+        // Ray from the camera, not the mob, so shots land where the crosshair points; the default
+        // layers leave out layer 2, Ignore Raycast.
+        int count = Physics.RaycastNonAlloc(head.position, direction, _aimHits, 200f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float best = 200f;
         for (int i = 0; i < count; i++)
         {

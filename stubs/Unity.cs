@@ -82,6 +82,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public static class Physics
     {
+        public const int DefaultRaycastLayers = ~4;
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction query)
         { var count = 0; foreach (var hit in Cast(origin, 0f, direction, maxDistance, layerMask)) if (count < results.Length) results[count++] = hit; return count; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction query)
