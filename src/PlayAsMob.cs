@@ -54,11 +54,11 @@ namespace PlayAsMob
                 clone = UnityEngine.Object.Instantiate(prefab, position, Quaternion.Euler(0f, rotation.eulerAngles.y, 0f));
                 // The new mob must be owned locally before level and health are written, otherwise
                 // the change would not belong to this client.
-                var c = clone.GetComponent<Character>(); var netView = clone.GetComponent<ZNetView>(); if (!netView || !netView.IsValid() || !netView.IsOwner()) throw new InvalidOperationException("Brak kontroli sieciowej nad nowym mobem.");
-                c.SetLevel(options.Level); c.SetHealth(c.GetMaxHealth());
+                var mob = clone.GetComponent<Character>(); var netView = clone.GetComponent<ZNetView>(); if (!netView || !netView.IsValid() || !netView.IsOwner()) throw new InvalidOperationException("Brak kontroli sieciowej nad nowym mobem.");
+                mob.SetLevel(options.Level); mob.SetHealth(mob.GetMaxHealth());
                 // Any previous possession is ended silently before the new one is stored, so only
                 // one mob is controlled at a time.
-                End(null); Current = new Possession(player, c, prefab.name, rotation); Current.Begin(); PublicMapPosition.SetPossessing(true); ZNet.instance.SetReferencePosition(position);
+                End(null); Current = new Possession(player, mob, prefab.name, rotation); Current.Begin(); PublicMapPosition.SetPossessing(true); ZNet.instance.SetReferencePosition(position);
                 return Reply(args, "Sterujesz " + prefab.name + " (poziom " + options.Level + ", gwiazdki " + (options.Level - 1) + "). Powrot: playasmob exit");
             } catch (Exception ex) { End(null); if (clone && ZNetScene.instance) ZNetScene.instance.Destroy(clone); Log.LogError(ex); return Reply(args, "Nie udalo sie przejac moba: " + ex.Message, false); }
         }
