@@ -151,7 +151,7 @@ namespace PlayAsMob
             // Fallback for an input method that takes one optional bool; it is called with that
             // parameter's declared default.
             var optional = inputType.GetMethod(name, BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(bool) }, null); var parameter = optional?.GetParameters()[0];
-            if (optional != null && optional.ReturnType == typeof(float) && parameter != null && parameter.HasDefaultValue && parameter.DefaultValue is bool) { var defaultValue = (bool)parameter.DefaultValue; var read = (Func<bool,float>)Delegate.CreateDelegate(typeof(Func<bool,float>), optional); return () => read(defaultValue); }
+            if (optional != null && optional.ReturnType == typeof(float) && parameter != null && parameter.HasDefaultValue && parameter.DefaultValue is bool defaultValue) { var read = (Func<bool,float>)Delegate.CreateDelegate(typeof(Func<bool,float>), optional); return () => read(defaultValue); }
             // Thrown from a static initializer, so a missing stick method surfaces as a type
             // initialization failure of InputAxes.
             throw new MissingMethodException(inputType.FullName, name + "() or " + name + "(optional bool)");
